@@ -1,0 +1,8 @@
+namespace gates.src.util
+{
+    public enum OrientationEnum
+    {
+        HORIZONTAL,
+        VERTICAL
+    }
+}

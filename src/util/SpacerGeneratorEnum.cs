@@ -1,0 +1,11 @@
+using Vintagestory.GameContent;
+
+namespace medievalexpansion.src.util
+{
+    public enum SpacerGeneratorEnum
+    {
+        NONE,
+        CLONE,
+        VARIANT
+    }
+}

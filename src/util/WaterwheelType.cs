@@ -1,0 +1,9 @@
+namespace medievalexpansion.src.util
+{
+    public enum WaterwheelType
+    {
+        UNDERSHOT,
+        OVERSHOT,
+        BREASTSHOT
+    }
+}
