@@ -1,7 +1,6 @@
 using gates.src.blockentity;
 using gates.src.util;
 using medievalexpansion.src;
-using medievalexpansion.src.block.creative;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;

@@ -1,6 +1,5 @@
 using gates.src.block;
 using gates.src.util;
-using medievalexpansion.src.compatibility;
 using medievalexpansion.src.model;
 using System;
 using System.Collections.Concurrent;

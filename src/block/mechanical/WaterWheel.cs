@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using gates.src;
 using gates.src.util;
-using medievalexpansion.src.api.model;
 using medievalexpansion.src.blockentity.mechanical;
 using medievalexpansion.src.model;
 using medievalexpansion.src.util;

@@ -80,7 +80,7 @@ namespace gates.src
             api.World.Logger.Event("Medieval Expansion Mod Patch v1.3.4 loading");
 
             var harmony = new HarmonyLib.Harmony("de.syvolor.medievalexpansion.patch");
-            harmony.PatchAll();
+            if (!HarmonyLib.Harmony.HasAnyPatches(harmony.Id)) harmony.PatchAll();
         }
 
         public override void StartClientSide(ICoreClientAPI api)

@@ -347,7 +347,7 @@ public class BEBehaviorWaterWheel : BEBehaviorMPRotor
         {
             tree.SetInt("type", (int)power.type);
             tree.SetFloat("durability", durability);
-            tree.SetFloat("duraconfiguredDamageModifierbility", configuredDamageModifier);
+            tree.SetFloat("configuredDamageModifier", configuredDamageModifier);
             tree.SetInt("defaultDurability", defaultDurability);
             tree.SetFloat("p", power.PowerSetting);
             tree.SetFloat("t", power.TorqueFactor);
