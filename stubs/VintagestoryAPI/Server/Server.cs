@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
@@ -89,13 +90,8 @@ namespace Vintagestory.API.Util
 
     public static class ArrayExtensions
     {
-        public static T[] Append<T>(this T[] array, T[] other)
-        {
-            var result = new T[array.Length + other.Length];
-            array.CopyTo(result, 0);
-            other.CopyTo(result, array.Length);
-            return result;
-        }
+        /// <summary>Both arrays in one; a missing one counts as empty.</summary>
+        public static T[] Append<T>(this T[] array, T[] other) => (array ?? Array.Empty<T>()).Concat(other ?? Array.Empty<T>()).ToArray();
 
         public static void Fill<T>(this T[] array, T value) => Array.Fill(array, value);
     }

@@ -70,7 +70,8 @@ namespace Vintagestory.StandIn
                 ServerApi.Events.TriggerRunPhase(EnumServerRunPhase.RunGame);
                 StartSide(ClientApi, clientSystems, systemTypes);
                 foreach (ModSystem system in clientSystems) system.StartClientSide(ClientApi);
-                World.Logger.Notification("Server running, {0} blocks, {1} items", World.Blocks.Count, World.Items.Count);
+                World.Logger.Notification("Server running, {0} blocks, {1} items, grid recipes [{2}]", World.Blocks.Count, World.Items.Count,
+                    string.Join(", ", World.GridRecipes.Select(r => r.Name)));
             }
         }
 
