@@ -12,13 +12,17 @@ namespace MedievalExpansion.Tests
     /// <summary>The mod started in the stand-in on a fresh data folder, driven by the example's lines.</summary>
     public sealed class Play : IDisposable
     {
-        public readonly string Data = Path.Combine(Path.GetTempPath(), "me-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string Data;
         public readonly GameServer Server;
+        private readonly bool ownData;
         private readonly StringWriter output = new();
         private readonly Session session;
 
-        public Play(string configJson = null)
+        /// <param name="data">a data folder to start on again; by default a new one, removed at the end</param>
+        public Play(string configJson = null, string data = null)
         {
+            ownData = data == null;
+            Data = data ?? Path.Combine(Path.GetTempPath(), "me-test-" + Guid.NewGuid().ToString("N"));
             if (configJson != null)
             {
                 Directory.CreateDirectory(Path.Combine(Data, "ModConfig", "medievalexpansion"));
@@ -45,7 +49,11 @@ namespace MedievalExpansion.Tests
         public void Dispose()
         {
             Server.Shutdown();
-            Directory.Delete(Data, true);
+            foreach (GameWorld world in new[] { Server.World, Server.ClientWorld })
+            {
+                Assert.DoesNotContain(((Vintagestory.API.Common.Logger)world.Logger).Lines, line => line.Contains("Exception"));
+            }
+            if (ownData) Directory.Delete(Data, true);
         }
     }
 }
