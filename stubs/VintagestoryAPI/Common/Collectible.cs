@@ -309,7 +309,7 @@ namespace Vintagestory.API.Common
 
     public class EntityControls
     {
-        public bool Sneak, ShiftKey, CtrlKey;
+        public bool Sneak, ShiftKey;
     }
 
     public class EntityAgent : Entity

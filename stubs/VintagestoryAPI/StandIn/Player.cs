@@ -209,7 +209,9 @@ namespace Vintagestory.StandIn
 
         public string Spawn(string code, BlockPos pos) => Do(() =>
         {
-            var entity = World.SpawnEntity(new AssetLocation(code), new Vec3d(pos.X + 0.5, pos.Y, pos.Z + 0.5));
+            var location = new AssetLocation(code);
+            if (!World.EntityTypes.Any(type => type.Code.Equals(location))) return "unknown entity " + code;
+            var entity = World.SpawnEntity(location, new Vec3d(pos.X + 0.5, pos.Y, pos.Z + 0.5));
             return entity != null ? "spawned " + entity.Code : "refused " + code;
         });
     }
