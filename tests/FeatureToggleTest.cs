@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using Vintagestory.API.Common;
 using Xunit;
 
 namespace MedievalExpansion.Tests

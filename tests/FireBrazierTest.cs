@@ -1,4 +1,3 @@
-using Vintagestory.API.Common;
 using Xunit;
 
 namespace MedievalExpansion.Tests
@@ -15,7 +14,7 @@ namespace MedievalExpansion.Tests
             Assert.Contains("Burning time: 800 s", play.Run("show 0 1 0"));
             Assert.EndsWith("medievalexpansion:firebrazier-normal-lit", play.Run("ignite 0 1 0 2"));
             Assert.Contains("heat: 20", play.Run("show 0 1 0"));
-            Assert.Contains(((Logger)play.Server.ClientWorld.Logger).Lines, line => line.Contains("fireplace.ogg started"));
+            Assert.Contains(play.Server.ClientWorld.Log.Lines, line => line.Contains("fireplace.ogg started"));
             Assert.True(play.Server.ClientApi.TesselatorRecord.Count > 0);
             Assert.Equal("hand: 1x game:torch-lit {}", play.Run("give game:torch-extinct", "ignite 0 1 0 2"));
 

@@ -51,7 +51,7 @@ namespace MedievalExpansion.Tests
             Server.Shutdown();
             foreach (GameWorld world in new[] { Server.World, Server.ClientWorld })
             {
-                Assert.DoesNotContain(((Vintagestory.API.Common.Logger)world.Logger).Lines, line => line.Contains("Exception"));
+                Assert.DoesNotContain(world.Log.Lines, line => line.Contains("Exception"));
             }
             if (ownData) Directory.Delete(Data, true);
         }

@@ -1,5 +1,3 @@
-using System.Linq;
-using Vintagestory.API.Common;
 using Xunit;
 
 namespace MedievalExpansion.Tests
@@ -15,7 +13,7 @@ namespace MedievalExpansion.Tests
             play.Run("wait 6500");
             Assert.Equal("medievalexpansion:gate-model-closed-north", play.Code(0, 1, 0));
             Assert.Equal("medievalexpansion:gate-gatespacer-closed-north", play.Code(2, 3, 0));
-            Assert.Contains(((Logger)play.Server.World.Logger).Lines, line => line.EndsWith("## Determined new block: medievalexpansion:gate-model-closed-north"));
+            Assert.Contains(play.Server.World.Log.Lines, line => line.EndsWith("## Determined new block: medievalexpansion:gate-model-closed-north"));
         }
     }
 }

@@ -36,7 +36,7 @@ namespace MedievalExpansion.Tests
             string file = Path.Combine(play.Data, "ModConfig", "keys.json");
             File.WriteAllText(file, "{ not json");
             Assert.Equal(0, play.Server.ServerApi.LoadOrCreateModDataFile<KeyBindSave>("keys.json").KeyCode);
-            Assert.Contains(((Logger)play.Server.World.Logger).Lines, line => line.Contains("Event] Failed loading file keys.json"));
+            Assert.Contains(play.Server.World.Log.Lines, line => line.Contains("Event] Failed loading file keys.json"));
             Assert.Contains("\"KeyCode\": 0", File.ReadAllText(file));
         }
 

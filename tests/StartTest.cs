@@ -33,7 +33,7 @@ namespace MedievalExpansion.Tests
             using var play = new Play("{ \"RoomRefrigeMultiplier\": -2, \"VanillaDoorsOpenedTimeMillis\": -1 }");
             Assert.Equal(0.5, (double)Config(play, "config")["RoomRefrigeMultiplier"]);
             Assert.Equal(7000, (long)Config(play, "config")["VanillaDoorsOpenedTimeMillis"]);
-            Assert.Equal(2, ((Vintagestory.API.Common.Logger)play.Server.World.Logger).Lines.Count(l => l.Contains("Warning] Medieval expansion mod detected invalid value")));
+            Assert.Equal(2, play.Server.World.Log.Lines.Count(l => l.Contains("Warning] Medieval expansion mod detected invalid value")));
         }
     }
 }

@@ -55,6 +55,10 @@ namespace Vintagestory.StandIn
             List<Type> systemTypes = Directory.GetFiles(ModFolder, "*.dll").Select(LoadAssembly)
                 .SelectMany(a => a.GetTypes()).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract).ToList();
             LoadAssetFiles();
+            foreach (Asset asset in AssetsIn("lang").Where(a => a.Location.Path == "lang/en.json"))
+            {
+                Lang.Load(asset.Location.Domain, asset.ToObject<Dictionary<string, string>>());
+            }
 
             lock (Sync)
             {
@@ -138,10 +142,6 @@ namespace Vintagestory.StandIn
             foreach (Asset asset in AssetsIn("itemtypes")) LoadCollectibles(api, asset, "item");
             world.Collectibles.AddRange(world.Blocks);
             world.Collectibles.AddRange(world.Items);
-            foreach (Asset asset in AssetsIn("lang").Where(a => a.Location.Path == "lang/en.json"))
-            {
-                Lang.Load(asset.Location.Domain, asset.ToObject<Dictionary<string, string>>());
-            }
             if (api.Side == EnumAppSide.Server)
             {
                 foreach (Asset asset in AssetsIn("entities"))

@@ -37,17 +37,18 @@ namespace Vintagestory.StandIn
         public readonly ParticleManager Particles = new();
         public readonly MeshPool Mesher = new();
 
-        public GameWorld(GameServer game, CoreAPIBase api, ILogger logger)
+        public GameWorld(GameServer game, CoreAPIBase api, Logger logger)
         {
             this.game = game;
             this.api = api;
-            Logger = logger;
+            Log = logger;
             Calendar = new GameCalendar(game);
         }
 
         public ICoreAPI Api => api;
         public EnumAppSide Side => api.Side;
-        public ILogger Logger { get; }
+        public Logger Log { get; }
+        public ILogger Logger => Log;
         public IBlockAccessor BlockAccessor => this;
         public long ElapsedMilliseconds => game.ElapsedMs;
         public IGameCalendar Calendar { get; }
@@ -234,25 +235,27 @@ namespace Vintagestory.StandIn
             }
         }
 
-        public void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
+        /// <summary>Every position between the two corners, both included, whichever corner is smaller.</summary>
+        private static IEnumerable<BlockPos> Between(BlockPos a, BlockPos b)
         {
-            var box = new Cuboidi(minPos.X, minPos.Y, minPos.Z, maxPos.X, maxPos.Y, maxPos.Z);
+            var box = new Cuboidi(a.X, a.Y, a.Z, b.X, b.Y, b.Z);
             for (int x = box.X1; x <= box.X2; x++)
                 for (int y = box.Y1; y <= box.Y2; y++)
                     for (int z = box.Z1; z <= box.Z2; z++)
-                        onBlock(GetBlock(new BlockPos(x, y, z)), x, y, z);
+                        yield return new BlockPos(x, y, z);
+        }
+
+        public void WalkBlocks(BlockPos minPos, BlockPos maxPos, Action<Block, int, int, int> onBlock, bool centerOrder = false)
+        {
+            foreach (BlockPos pos in Between(minPos, maxPos)) onBlock(GetBlock(pos), pos.X, pos.Y, pos.Z);
         }
 
         public void SearchFluidBlocks(BlockPos minPos, BlockPos maxPos, ActionConsumable<Block, BlockPos> onBlock, Action<int, int, int> onChunkMissing = null)
         {
-            var box = new Cuboidi(minPos.X, minPos.Y, minPos.Z, maxPos.X, maxPos.Y, maxPos.Z);
-            for (int x = box.X1; x <= box.X2; x++)
-                for (int y = box.Y1; y <= box.Y2; y++)
-                    for (int z = box.Z1; z <= box.Z2; z++)
-                    {
-                        var pos = new BlockPos(x, y, z);
-                        if (!onBlock(GetBlock(pos, 2), pos)) return;
-                    }
+            foreach (BlockPos pos in Between(minPos, maxPos))
+            {
+                if (!onBlock(GetBlock(pos, 2), pos)) return;
+            }
         }
     }
 }
