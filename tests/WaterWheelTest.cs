@@ -62,12 +62,13 @@ namespace MedievalExpansion.Tests
         }
 
         [Fact]
-        public void PlacementJoinsAGearIsRefusedNearAnotherWheelAndALoneGearByTheAxleBreaks()
+        public void PlacementJoinsAGearOrFacesThePlayerIsRefusedNearAnotherWheelAndALoneGearByTheAxleBreaks()
         {
             using var play = new Play();
-            play.Run("player 0 1 4", "set game:angledgears-ew 1 1 0", "give medievalexpansion:waterwheel-north 2");
+            play.Run("player 0 1 4", "set game:angledgears-ew 1 1 0", "give medievalexpansion:waterwheel-north 3");
             Assert.Equal("placed medievalexpansion:waterwheel-west", play.Run("place 0 1 0"));
             Assert.Equal("refused", play.Run("place 0 1 5"));
+            Assert.Equal("placed medievalexpansion:waterwheel-west", play.Run("player 30 1 20", "place 20 1 20"));
             play.Run("set game:angledgears-e -1 1 0");
             Assert.Equal("game:air", play.Code(-1, 1, 0));
             Assert.Equal("game:angledgears-ew", play.Code(1, 1, 0));

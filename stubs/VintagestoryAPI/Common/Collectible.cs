@@ -136,6 +136,12 @@ namespace Vintagestory.API.Common
         public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack,
             BlockSelection blockSel, ref string failureCode)
         {
+            foreach (BlockBehavior behavior in BlockBehaviors)
+            {
+                EnumHandling handling = EnumHandling.PassThrough;
+                bool placed = behavior.TryPlaceBlock(world, byPlayer, itemstack, blockSel, ref handling, ref failureCode);
+                if (handling != EnumHandling.PassThrough) return placed;
+            }
             return CanPlaceBlock(world, byPlayer, blockSel, ref failureCode)
                 && DoPlaceBlock(world, byPlayer, blockSel, itemstack);
         }
@@ -237,6 +243,9 @@ namespace Vintagestory.API.Common
         public virtual void Initialize(JsonObject properties) { }
 
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling) => false;
+
+        public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel,
+            ref EnumHandling handling, ref string failureCode) => false;
     }
 
     public class ItemStack

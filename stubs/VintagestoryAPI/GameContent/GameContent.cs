@@ -71,6 +71,20 @@ namespace Vintagestory.GameContent
         public BlockBehaviorCanIgnite(Block block) : base(block) { }
     }
 
+    /// <summary>Places the block of its type whose last code part is the way the player looks.</summary>
+    public class BlockBehaviorHorizontalOrientable : BlockBehavior
+    {
+        public BlockBehaviorHorizontalOrientable(Block block) : base(block) { }
+
+        public override bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel,
+            ref EnumHandling handling, ref string failureCode)
+        {
+            handling = EnumHandling.PreventDefault;
+            Block oriented = world.GetBlock(block.CodeWithParts(Block.SuggestedHVOrientation(byPlayer, blockSel)[0].Code));
+            return oriented.CanPlaceBlock(world, byPlayer, blockSel, ref failureCode) && oriented.DoPlaceBlock(world, byPlayer, blockSel, itemstack);
+        }
+    }
+
     public interface IHeatSource
     {
         float GetHeatStrength(IWorldAccessor world, BlockPos heatSourcePos, BlockPos heatReceiverPos);

@@ -37,6 +37,7 @@ namespace Vintagestory.StandIn
             RegisterBlockEntityBehaviorClass("Door", typeof(BEBehaviorDoor));
             classes["block behavior:Door"] = typeof(BlockBehaviorDoor);
             classes["block behavior:CanIgnite"] = typeof(BlockBehaviorCanIgnite);
+            classes["block behavior:HorizontalOrientable"] = typeof(BlockBehaviorHorizontalOrientable);
             RegisterItemClass("Item", typeof(Item));
         }
 
