@@ -34,6 +34,7 @@ namespace MedievalExpansion.Tests
             Assert.Equal("medievalexpansion:firebrazier-normal-extinct", play.Code(0, 1, 0));
             play.Run("give medievalexpansion:firebrazier-creative-cold", "place 2 1 0", "wait 1000");
             Assert.Equal("medievalexpansion:firebrazier-creative-lit", play.Code(2, 1, 0));
+            Assert.EndsWith("client: medievalexpansion:firebrazier-creative-lit, help []", play.Run("show 2 1 0"));
         }
     }
 }

@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using gates.src.block;
 using gates.src.blockentity;
+using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Xunit;
 
@@ -70,6 +73,28 @@ namespace MedievalExpansion.Tests
             using Play play = Wall("drawbridge");
             Assert.Equal(8, Parts(play).Count(code => code.Contains("spacerh")));
             OpensClosesAndBreaksAsOne(play, 15, "2 1 -2");
+        }
+
+        private class SharedSpacerName : Drawbridge
+        {
+            public (string, string) Read() => (SpacerBlockNameHorizontal(), SpacerBlockNameVertical());
+        }
+
+        private class SharedSpacerNameEntity : DrawbridgeEntity
+        {
+            public (string, string) Read(Block block)
+            {
+                OwnBlock = block;
+                return (SpacerBlockNameHorizontal(), SpacerBlockNameVertical());
+            }
+        }
+
+        [Fact]
+        public void TheSharedSpacerNameServesBothOrientations()
+        {
+            var block = new SharedSpacerName { Attributes = new JsonObject(JToken.Parse("{ spacerBlockName: 'wallspacer' }")) };
+            Assert.Equal(("wallspacer", "wallspacer"), block.Read());
+            Assert.Equal(("wallspacer", "wallspacer"), new SharedSpacerNameEntity().Read(block));
         }
 
         [Fact]

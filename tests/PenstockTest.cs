@@ -1,3 +1,5 @@
+using medievalexpansion.src.blockentity.mechanical;
+using Vintagestory.API.MathTools;
 using Xunit;
 
 namespace MedievalExpansion.Tests
@@ -18,9 +20,14 @@ namespace MedievalExpansion.Tests
             play.Run("wait 1000");
             Assert.Contains("watered: True", play.Run("show 5 5 1"));
             Assert.Equal("game:water-d-7", play.Code(5, 4, 1));
+            play.Run("set game:water-still-1 1 5 1", "wait 1000");
+            Assert.False(((BEWaterWheelPenstock)play.Server.ClientWorld.GetBlockEntity(new BlockPos(2, 5, 1))).Watered);
+            play.Run("set game:water-still-7 1 5 1", "wait 1000");
 
             play.Run("use 2 5 1", "wait 1000");
             Assert.Contains("watered: False", play.Run("show 5 5 1"));
+            Assert.Equal("game:air", play.Code(5, 4, 1));
+            play.Run("set game:air 5 5 1", "use 2 5 1", "wait 1000");
             Assert.Equal("game:air", play.Code(5, 4, 1));
             play.Run("break 2 5 1");
             Assert.Equal("drops: 1x medievalexpansion:waterwheelpenstock-door-north {}; 1x medievalexpansion:penstockhatch-oak {}", play.Run("drops"));

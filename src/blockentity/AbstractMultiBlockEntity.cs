@@ -46,7 +46,7 @@ public abstract class AbstractMultiBlockEntity : BlockEntity
         foreach (string key in keys)
         {
             JsonObject val = attrs?[key];
-            if (val != null) return val.AsString(def);
+            if (val?.Exists == true) return val.AsString(def);
         }
         return def;
     }
@@ -231,6 +231,7 @@ public abstract class AbstractMultiBlockEntity : BlockEntity
         if (AnimUtil != null)
         {
             AnimUtil.StopAnimation(AnimKey);
+            AnimUtil.renderer.Dispose();
         }
     }
 

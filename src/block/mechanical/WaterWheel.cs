@@ -22,7 +22,7 @@ namespace medievalexpansion.src.block.mechanical
         private List<AdvancedParticleProperties> particles = [];
 
         private BlockFacing orientation;
-        private float lastAngleRad;
+        private readonly Dictionary<BlockPos, float> lastAngleRad = new();
         private WorldInteraction[]? interactions = null;
 
         public override void OnLoaded(ICoreAPI api)
@@ -291,7 +291,7 @@ namespace medievalexpansion.src.block.mechanical
                     return;
                 }
 
-                float spin = beWaterWheel.AngleRad - this.lastAngleRad;
+                float spin = beWaterWheel.AngleRad - this.lastAngleRad.GetValueOrDefault(pos);
                 if (beWaterWheel.power.type == WaterwheelType.UNDERSHOT)
                 {
                     this.particles.Add(this.CreateUpSpinWater(beWaterWheel.power, spin, beWaterWheel.undershotSplashParticlePos));
@@ -315,7 +315,7 @@ namespace medievalexpansion.src.block.mechanical
                     manager.Spawn(particle);
                 }
 
-                this.lastAngleRad = beWaterWheel.AngleRad;
+                this.lastAngleRad[pos.Copy()] = beWaterWheel.AngleRad;
             }
             catch (NullReferenceException ex)
             {

@@ -9,7 +9,7 @@ namespace Vintagestory.API.Client
     public interface ICoreClientAPI : ICoreAPI
     {
         new IClientWorldAccessor World { get; }
-        IClientEventAPI Event { get; }
+        new IClientEventAPI Event { get; }
         ITesselatorAPI Tesselator { get; }
     }
 
@@ -19,7 +19,7 @@ namespace Vintagestory.API.Client
         int ApplyColorMapOnRgba(string climateColorMap, string seasonColorMap, int color, int rain, int temp, bool flipRb = true);
     }
 
-    public interface IClientEventAPI
+    public interface IClientEventAPI : IEventAPI
     {
         event Action LeftWorld;
     }

@@ -95,9 +95,15 @@ namespace Vintagestory.API.Common
         public virtual void StartClientSide(ICoreClientAPI api) { }
     }
 
+    public interface IEventAPI
+    {
+        void EnqueueMainThreadTask(Action action, string code);
+    }
+
     public interface ICoreAPI
     {
         EnumAppSide Side { get; }
+        IEventAPI Event { get; }
         IWorldAccessor World { get; }
         ILogger Logger { get; }
         IAssetManager Assets { get; }

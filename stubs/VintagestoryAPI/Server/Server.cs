@@ -12,7 +12,7 @@ namespace Vintagestory.API.Server
     public interface ICoreServerAPI : ICoreAPI
     {
         new IServerWorldAccessor World { get; }
-        IServerEventAPI Event { get; }
+        new IServerEventAPI Event { get; }
     }
 
     public interface IServerWorldAccessor : IWorldAccessor
@@ -33,7 +33,7 @@ namespace Vintagestory.API.Server
 
     public delegate bool TrySpawnEntityDelegate(IBlockAccessor blockAccessor, ref EntityProperties properties, Vec3d spawnPosition, long herdId);
 
-    public interface IServerEventAPI
+    public interface IServerEventAPI : IEventAPI
     {
         event BlockPlacedDelegate DidPlaceBlock;
         event TrySpawnEntityDelegate OnTrySpawnEntity;
@@ -90,8 +90,8 @@ namespace Vintagestory.API.Util
 
     public static class ArrayExtensions
     {
-        /// <summary>Both arrays in one; a missing one counts as empty.</summary>
-        public static T[] Append<T>(this T[] array, T[] other) => (array ?? Array.Empty<T>()).Concat(other ?? Array.Empty<T>()).ToArray();
+        /// <summary>Both arrays in one. As in the game, the first must exist; a missing second counts as empty.</summary>
+        public static T[] Append<T>(this T[] array, T[] other) => array.Concat(other ?? Array.Empty<T>()).ToArray();
 
         public static void Fill<T>(this T[] array, T value) => Array.Fill(array, value);
     }

@@ -1,6 +1,7 @@
 // Stand-in for the game's implementation of the API: one ICoreAPI per side (server, client), the class
 // registry, ModConfig files, assets, events, and the client's renderer and sound, which only record.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -44,6 +45,8 @@ namespace Vintagestory.StandIn
         public EnumAppSide Side { get; }
         public ILogger Logger => world.Logger;
         IWorldAccessor ICoreAPI.World => world;
+        IEventAPI ICoreAPI.Event => MainThreadEvents;
+        internal abstract MainThreadEventAPI MainThreadEvents { get; }
         public IAssetManager Assets => Game.Assets;
         public Dictionary<string, object> ObjectCache { get; } = new();
 
@@ -79,6 +82,7 @@ namespace Vintagestory.StandIn
 
         public IServerWorldAccessor World => world;
         public IServerEventAPI Event => Events;
+        internal override MainThreadEventAPI MainThreadEvents => Events;
     }
 
     public class ClientCoreAPI : CoreAPIBase, ICoreClientAPI
@@ -90,10 +94,24 @@ namespace Vintagestory.StandIn
 
         public IClientWorldAccessor World => world;
         public IClientEventAPI Event => Events;
+        internal override MainThreadEventAPI MainThreadEvents => Events;
         public ITesselatorAPI Tesselator => TesselatorRecord;
     }
 
-    public class ServerEventAPI : IServerEventAPI
+    /// <summary>Tasks enqueued from any thread run on the side's game loop, at its next step.</summary>
+    public abstract class MainThreadEventAPI : IEventAPI
+    {
+        private readonly ConcurrentQueue<Action> mainThreadTasks = new();
+
+        public void EnqueueMainThreadTask(Action action, string code) => mainThreadTasks.Enqueue(action);
+
+        internal void RunMainThreadTasks()
+        {
+            while (mainThreadTasks.TryDequeue(out Action task)) task();
+        }
+    }
+
+    public class ServerEventAPI : MainThreadEventAPI, IServerEventAPI
     {
         private readonly Dictionary<EnumServerRunPhase, List<Action>> phaseHandlers = new();
 
@@ -125,7 +143,7 @@ namespace Vintagestory.StandIn
         }
     }
 
-    public class ClientEventAPI : IClientEventAPI
+    public class ClientEventAPI : MainThreadEventAPI, IClientEventAPI
     {
         public event Action LeftWorld;
         internal void TriggerLeftWorld() => LeftWorld?.Invoke();

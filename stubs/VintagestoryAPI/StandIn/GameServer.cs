@@ -232,8 +232,8 @@ namespace Vintagestory.StandIn
             }
         }
 
-        /// <summary>Game time passes in steps of 50 ms: the server's tick listeners run, the client receives what
-        /// changed and runs its own. With realTime the steps keep pace with the clock, as on a running server.</summary>
+        /// <summary>Game time passes in steps of 50 ms: the server's tick listeners and main thread tasks run, the client
+        /// receives what changed and runs its own. With realTime the steps keep pace with the clock, as on a running server.</summary>
         public void Run(long milliseconds, bool realTime)
         {
             var clock = Stopwatch.StartNew();
@@ -244,8 +244,10 @@ namespace Vintagestory.StandIn
                 {
                     ElapsedMs += step;
                     World.RunTicks();
+                    ServerApi.Events.RunMainThreadTasks();
                     SyncClient();
                     ClientWorld.RunTicks();
+                    ClientApi.Events.RunMainThreadTasks();
                     if (ElapsedMs % 250 < step) ClientParticleTick();
                     SyncClient();
                 }

@@ -30,7 +30,7 @@ namespace gates.src.block
             foreach (string key in keys)
             {
                 JsonObject obj = attrs?[key];
-                if (obj != null) return obj.AsString(def);
+                if (obj?.Exists == true) return obj.AsString(def);
             }
             return def;
         }

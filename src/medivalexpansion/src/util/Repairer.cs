@@ -4,6 +4,7 @@ using gates.src.util;
 using medievalexpansion.src.model;
 
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -33,14 +34,14 @@ namespace medievalexpansion.src.util
 
         private static Repairer instance;
 
-        Dictionary<BlockPos, RepairData> blocks2Repair;
+        ConcurrentDictionary<BlockPos, RepairData> blocks2Repair;
         private ICoreAPI api;
         bool repairing;
 
         private Repairer(ICoreAPI api)
         {
             this.api = api;
-            this.blocks2Repair = new Dictionary<BlockPos, RepairData>();
+            this.blocks2Repair = new ConcurrentDictionary<BlockPos, RepairData>();
 
             doRepairHandler += async () => { await DoRepair(); };
         }
@@ -50,23 +51,33 @@ namespace medievalexpansion.src.util
             return Task.Run(async () =>
             {
                 await Task.Delay(5000);
-                if (!repairing)
+                api?.Event.EnqueueMainThreadTask(() =>
                 {
-                    repairing = true;
-                    while (blocks2Repair.Count > 0)
+                    if (!repairing)
                     {
-
-                        foreach (KeyValuePair<BlockPos,RepairData> pair in blocks2Repair)
+                        repairing = true;
+                        while (blocks2Repair.Count > 0)
                         {
 
-                            RepairData(pair.Value);
-                            blocks2Repair.Remove(pair.Key);
-                            break;
-                        }
+                            foreach (KeyValuePair<BlockPos,RepairData> pair in blocks2Repair)
+                            {
 
+                                try
+                                {
+                                    RepairData(pair.Value);
+                                }
+                                catch (Exception e)
+                                {
+                                    api.World.Logger.Error("## Repair of {0} failed: {1}", pair.Value.OldBlock.Code, e);
+                                }
+                                blocks2Repair.TryRemove(pair.Key, out _);
+                                break;
+                            }
+
+                        }
+                        repairing = false;
                     }
-                    repairing = false;
-                }
+                }, "medievalexpansion-repair");
             });
         }
 
@@ -97,10 +108,9 @@ namespace medievalexpansion.src.util
             data.Id = oldBlock.Id;
             data.OldBlock  = oldBlock.Clone();
             data.Pos = pos.Copy();
-            if (!blocks2Repair.ContainsKey(pos))
+            if (blocks2Repair.TryAdd(pos, data))
             {
                 
-                blocks2Repair.Add(pos, data);
                 doRepairHandler.Invoke();
             }
             

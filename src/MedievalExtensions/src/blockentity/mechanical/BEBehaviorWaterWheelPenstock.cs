@@ -32,7 +32,7 @@ namespace medievalexpansion.src.blockentity.mechanical
            
             if (api.Side == EnumAppSide.Server)
             { 
-                gametickId = api.World.RegisterGameTickListener(OnDelayedWaterUpdateCheck, spreadDelay);
+                gametickId = Blockentity.RegisterGameTickListener(OnDelayedWaterUpdateCheck, spreadDelay);
             }
 
         }
@@ -99,6 +99,7 @@ namespace medievalexpansion.src.blockentity.mechanical
             }
             else
             {
+                beforeState = GetBlockEntityPenstock().Watered;
                 GetBlockEntityPenstock().Watered = false;
             }
             if (beforeState)
@@ -112,7 +113,7 @@ namespace medievalexpansion.src.blockentity.mechanical
         {
             BlockPos frontPos = GetBlockEntityPenstock().Pos.AddCopy(GetBlockEntityPenstock().Facing);
             Block dorBlockWater = Api.World.BlockAccessor.GetBlock(frontPos);
-            beforeState = GetBlockEntityPenstock().Watered != GetBlockEntityPenstock().IsOpen;
+            beforeState = GetBlockEntityPenstock().Watered;
             if (dorBlockWater.Code.Path.StartsWith("water-") && dorBlockWater.LiquidLevel > 2 && GetBlockEntityPenstock().IsOpen)
             {
                 GetBlockEntityPenstock().Watered = true;
@@ -121,7 +122,7 @@ namespace medievalexpansion.src.blockentity.mechanical
             {
                 GetBlockEntityPenstock().Watered = false;
             }
-            if (beforeState)
+            if (beforeState != GetBlockEntityPenstock().Watered)
             {
                 beforeState = false;
                 GetBlockEntityPenstock().MarkDirty(true);

@@ -17,6 +17,7 @@ public class BlockFireBrazier : Block, IIgnitable
 
   public override void OnLoaded( ICoreAPI api )
   {
+    base.OnLoaded( api );
     if ( api.Side != EnumAppSide.Client )
     {
       return;
@@ -134,7 +135,7 @@ public class BlockFireBrazier : Block, IIgnitable
 
   public override WorldInteraction[ ] GetPlacedBlockInteractionHelp( IWorldAccessor world, BlockSelection selection, IPlayer forPlayer )
   {
-    return interactions.Append( base.GetPlacedBlockInteractionHelp( world, selection, forPlayer ) );
+    return ( interactions ?? Array.Empty<WorldInteraction>() ).Append( base.GetPlacedBlockInteractionHelp( world, selection, forPlayer ) );
   }
 
   public EnumIgniteState OnTryIgniteStack( EntityAgent byEntity, BlockPos pos, ItemSlot slot, float secondsIgniting )

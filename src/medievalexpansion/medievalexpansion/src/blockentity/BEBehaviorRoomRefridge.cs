@@ -80,7 +80,7 @@ namespace medievalexpansion.src.blockentity
         public override void OnBlockBroken(IPlayer byPlayer)
         {
             UpdateCooling(false, skipClientUpdate: false);
-            base.OnBlockRemoved();
+            base.OnBlockBroken(byPlayer);
         }
 
         public override void ToTreeAttributes(ITreeAttribute tree)
