@@ -104,7 +104,6 @@ namespace medievalexpansion.src.blockentity.mechanical
             }
             if (beforeState)
             {
-                beforeState = false;
                 GetBlockEntityPenstock().MarkDirty(true);
             }
         }
@@ -124,7 +123,6 @@ namespace medievalexpansion.src.blockentity.mechanical
             }
             if (beforeState != GetBlockEntityPenstock().Watered)
             {
-                beforeState = false;
                 GetBlockEntityPenstock().MarkDirty(true);
             }
         }
