@@ -4,7 +4,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using System.Collections.Generic;
 using gates.src.blockentity;
-using medievalexpansion.src.util;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;
 using Vintagestory.API.Config;
