@@ -28,8 +28,7 @@ namespace SharedLibrary
         public static bool GetBlocksAvailableHorizontal(int fields, int rows, BlockFacing facing, BlockPos selectedPos, IWorldAccessor world)
         {
             bool available = true;
-            BlockPos blockPos = selectedPos;
-            blockPos = GetLeftToRightPositionHorizontal(fields - 1, rows - 1, facing, selectedPos);
+            BlockPos blockPos = GetLeftToRightPositionHorizontal(fields - 1, rows - 1, facing, selectedPos);
             world.BlockAccessor.WalkBlocks(selectedPos, blockPos, (block, x, y, z) =>
             {
                 if (block.Id != 0)

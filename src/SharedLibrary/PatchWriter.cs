@@ -18,8 +18,6 @@ namespace SharedLibrary
 
             var file = Path.Combine(GamePaths.DataPath, "ModData", GetWorldId(api), filename);
 
-            var list = content.ToArray();
-
 
             // Ensure the directory exists
             Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -30,7 +28,7 @@ namespace SharedLibrary
                 
                 // iterate the List with the foreach loop
                 // and store the values in Stream Writer.
-                foreach (string s in list)
+                foreach (string s in content)
                 {
                     streamWriter.WriteLine(s);
                 }

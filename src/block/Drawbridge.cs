@@ -24,7 +24,7 @@ namespace gates.src.block
                 return false;
             }
 
-            BlockFacing facing = Vintagestory.API.Common.Block.SuggestedHVOrientation(byPlayer, blockSel)[0];
+            BlockFacing facing = SuggestedHVOrientation(byPlayer, blockSel)[0];
             //First Check if position can hold Door
             if (!BlockPositionsAvailable(FieldsToCheck(), RowsToCheck(), facing, blockSel.Position, world))
             {

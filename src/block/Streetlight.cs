@@ -75,11 +75,11 @@ namespace medievalexpansion.src.block
             {
                 this.api.Logger.Event(
                     "try placing lantern for streetlight, facing {0} ",
-                    new object[] { blockFacing }
+                    blockFacing
                 );
                 this.api.Logger.Event(
                     "Attributes {0} ",
-                    new object[] { slot.Itemstack.Attributes.ToString() }
+                    slot.Itemstack.Attributes.ToString()
                 );
                 BlockStreetlightLantern blockStreetlightLantern =
                     this.api.World.GetBlock(CodeWithPath("streetlightlantern"))

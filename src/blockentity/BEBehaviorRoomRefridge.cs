@@ -29,9 +29,8 @@ namespace medievalexpansion.src.blockentity
         public override void Initialize(ICoreAPI api, JsonObject properties)
         {
             base.Initialize(api, properties);
-            if (api is ICoreServerAPI == true)
+            if (api is ICoreServerAPI serverAPI)
             {
-                ICoreServerAPI serverAPI = api as ICoreServerAPI;
                 refridgeMultiplier = FileManager.Instance(serverAPI).LoadGeneralConfig().RoomRefrigeMultiplier;
                 isAlwaysCooling = properties["isAlwaysCooling"].AsBool(false);
                 if (isAlwaysCooling)

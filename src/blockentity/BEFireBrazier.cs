@@ -241,8 +241,7 @@ namespace medievalexpansion.src.blockentity
                 Shape blockShape = api.Assets
                     .TryGet(MedievalExpansionMod.ASSET_DOMAIN + "shapes/block/metal/firebrazier-log" + (IsInfinite ? 3 : EmitLogLevel(fuelBurnTime)) + "-" + Block.Variant["burnstate"] + ".json")
                     .ToObject<Shape>(null);
-                MeshData fireMesh = null;
-                api.Tesselator.TesselateShape(Block, blockShape, out fireMesh);
+                api.Tesselator.TesselateShape(Block, blockShape, out MeshData fireMesh);
                 mesher.AddMeshData(fireMesh);
             }
             return false;
@@ -265,7 +264,7 @@ namespace medievalexpansion.src.blockentity
         {
             if (fuelBurnTime > 0)
             {
-                sb.AppendLine(string.Format(Lang.Get(Block.Code.Domain + ":firebrazier-burningtime", (int)(fuelBurnTime * burnTimeSlowing))));
+                sb.AppendLine(Lang.Get(Block.Code.Domain + ":firebrazier-burningtime", (int)(fuelBurnTime * burnTimeSlowing)));
             }
         }
 

@@ -171,7 +171,6 @@ namespace gates.src.blockentity
                 if (doorblock.Opened == isOpend)
                 {
                     this.timeToWaitInMillis = VanillaDoorsOpenedTimeMillis;
-                    BlockSelection clickPos = new BlockSelection { Position = pos };
                     if (Api.Side == EnumAppSide.Server)
                     {
                         this.Api.World.PlaySoundAt(doorblock.Opened ? doorblock.Block.GetBehavior<BlockBehaviorDoor>().CloseSound : doorblock.Block.GetBehavior<BlockBehaviorDoor>().OpenSound, pos.X, pos.Y, pos.Z, null);
@@ -183,7 +182,7 @@ namespace gates.src.blockentity
             }
             else if (block is BlockFenceGate || block is BlockFenceGateRoughHewn)
             {
-                var soundPath = $"sounds/block/door";
+                var soundPath = "sounds/block/door";
                 if (block is BlockFenceGateRoughHewn)
                 {
                     soundPath = "sounds/block/hewnfancegate";
@@ -205,7 +204,7 @@ namespace gates.src.blockentity
             {
                 BlockPos startOfGates = ((AbstractMultiBlock)block).FindStartPositionOfMultiblockByPos(pos);
                 AbstractMultiBlock blockOfGate = (AbstractMultiBlock)this.Api.World.BlockAccessor.GetBlock(startOfGates);
-                if (IsInState(blockOfGate, isOpend ? (blockOfGate).GetOpenedStateString() : "closed"))
+                if (IsInState(blockOfGate, isOpend ? blockOfGate.GetOpenedStateString() : "closed"))
                 {
                     this.timeToWaitInMillis = 7000;
                     BlockSelection clickPos = new BlockSelection { Position = pos };

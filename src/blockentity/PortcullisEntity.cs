@@ -44,8 +44,8 @@ namespace gates.src.blockentity
             {
                 var animationLength = IsClosed() ? GetAnimationLengthForOpening() : GetAnimationLengthForClosing();
 
-                milliSecondsForAnimationDelay = (int)Math.Round((double)(animationLength * 31 / speed));
-                lastInteractionInMillis = ((ICoreServerAPI)Api).World.ElapsedMilliseconds;
+                milliSecondsForAnimationDelay = (int)Math.Round(animationLength * 31 / speed);
+                lastInteractionInMillis = Api.World.ElapsedMilliseconds;
                 IsChanging = true;
                 if (this.IsClosed())
                 {

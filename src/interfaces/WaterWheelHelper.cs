@@ -52,8 +52,7 @@ namespace medievalexpansion.src.interfaces
 		public static BlockPos CalculateSpinPosition(BlockPos blockposition,BlockFacing facing)
 		{
 			BlockPos upPosition;
-			var num = facing.Index;
-			switch (num)
+			switch (facing.Index)
 			{
 				case 1:
 					upPosition = blockposition.EastCopy(1);
@@ -77,7 +76,7 @@ namespace medievalexpansion.src.interfaces
 			BlockPos pos = BlockPosCalculator.GetLeftToRightPositionVertical(-2, 0, facing, spinPosition);
 			Block block = serverAPI.World.BlockAccessor.GetBlock(pos);
 
-			if (block.Code.Path.StartsWith($"water-") && block.LiquidLevel > 1)
+			if (block.Code.Path.StartsWith("water-") && block.LiquidLevel > 1)
 			{
 				return WaterwheelType.BREASTSHOT;
 			}
@@ -190,7 +189,7 @@ namespace medievalexpansion.src.interfaces
 				string flow = block.Variant["flow"];
 				if (flow.Equals("still"))
 				{
-					blockStrength += GetStrengthFromLiquidLevel(block.LiquidLevel) / 4f * (1);
+					blockStrength += GetStrengthFromLiquidLevel(block.LiquidLevel) / 4f;
 				}
 				else if (flow.Equals("d"))
 				{

@@ -51,7 +51,7 @@ namespace medievalexpansion.src.block.mechanical
                             (CollectibleObject x) =>
                                 repairmaterialStacks.AddRange(x.GetHandBookStacks(capi))
                         );
-                    WorldInteraction[] obj = new WorldInteraction[]
+                    return new WorldInteraction[]
                     {
                         new WorldInteraction
                         {
@@ -77,8 +77,6 @@ namespace medievalexpansion.src.block.mechanical
                             )
                         }
                     };
-
-                    return obj;
                 }
             );
         }
@@ -116,8 +114,7 @@ namespace medievalexpansion.src.block.mechanical
                 return false;
             }
 
-            BlockFacing[] hORIZONTALS = BlockFacing.HORIZONTALS;
-            foreach (BlockFacing val in hORIZONTALS)
+            foreach (BlockFacing val in BlockFacing.HORIZONTALS)
             {
                 BlockPos pos = blockSel.Position.AddCopy(val);
                 if (

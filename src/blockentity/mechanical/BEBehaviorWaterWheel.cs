@@ -142,7 +142,7 @@ public class BEBehaviorWaterWheel : BEBehaviorMPRotor
 
             if (api.Side == EnumAppSide.Server)
             {
-                configuredDamageModifier = configuredDamageModifier = WaterwheelHelper.Instance((ICoreServerAPI) api).WaterwheelDamageModifier;
+                configuredDamageModifier = WaterwheelHelper.Instance((ICoreServerAPI) api).WaterwheelDamageModifier;
             }
             Blockentity.RegisterGameTickListener(OnServerTickAngleSync, 500);
             Blockentity.RegisterGameTickListener(OnServerTickClientSync, 1000);
@@ -369,10 +369,10 @@ public class BEBehaviorWaterWheel : BEBehaviorMPRotor
                 }
                 else
                 {
-                    sb.AppendLine(String.Format(Lang.Get(Block.Code.Domain + ":waterwheel-durability", (int)GetDurabilityPercantage())));
-                    sb.AppendLine(String.Format(Lang.Get(Block.Code.Domain + ":waterwheel-efficiency", (int)power.PowerSetting))); 
+                    sb.AppendLine(Lang.Get(Block.Code.Domain + ":waterwheel-durability", (int)GetDurabilityPercantage()));
+                    sb.AppendLine(Lang.Get(Block.Code.Domain + ":waterwheel-efficiency", (int)power.PowerSetting));
                 }
-                sb.AppendLine(String.Format(Lang.Get(Block.Code.Domain + ":waterwheel-typ", Lang.Get(Block.Code.Domain + ":waterwheel-typ-" + power.type.ToString().ToLower()))));
+                sb.AppendLine(Lang.Get(Block.Code.Domain + ":waterwheel-typ", Lang.Get(Block.Code.Domain + ":waterwheel-typ-" + power.type.ToString().ToLower())));
                 
             }
         }
@@ -388,7 +388,7 @@ public class BEBehaviorWaterWheel : BEBehaviorMPRotor
             {
                 return 0;
             }
-            return (durability / defaultDurability) * (float)100;
+            return (durability / defaultDurability) * 100;
 
         }
 

@@ -52,11 +52,10 @@ namespace medievalexpansion.src.blockentity.mechanical
                     .TryGet(new AssetLocation(MedievalExpansionMod.ASSET_DOMAIN + "shapes/block/wood/waterwheel-base.json"), true)
                     .ToObject<Shape>();
 
-                MeshData meshData;
                 client.Tesselator.TesselateShape(
                     Block,
                     shape,
-                    out meshData,
+                    out MeshData meshData,
                     new Vec3f(0f, snappedYaw, 0f)
                 );
                 return meshData;
