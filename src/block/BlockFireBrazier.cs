@@ -42,14 +42,14 @@ public class BlockFireBrazier : Block, IIgnitable
     interactions = ObjectCacheUtil.GetOrCreate( api, "brazierBlockInteractions",
                                                 delegate
                                                 {
-                                                  List<ItemStack> list = new(),
-                                                                  list2 = new();
+                                                  List<ItemStack> fuelStacks = new(),
+                                                                  igniterStacks = new();
                                                   api.World.Collectibles.FindAll( ( CollectibleObject x ) => x.ItemClass == EnumItemClass.Block && x.CombustibleProps != null && x.CombustibleProps.BurnTemperature >= 700 && x.CombustibleProps.BurnDuration >= 24.0 ).ForEach( ( CollectibleObject x ) =>
                                                                                                                                                                                                                                                                                           {
                                                                                                                                                                                                                                                                                             List<ItemStack> handBookStacks = x.GetHandBookStacks( capi );
                                                                                                                                                                                                                                                                                             if ( handBookStacks != null )
                                                                                                                                                                                                                                                                                             {
-                                                                                                                                                                                                                                                                                              list.AddRange( handBookStacks );
+                                                                                                                                                                                                                                                                                              fuelStacks.AddRange( handBookStacks );
                                                                                                                                                                                                                                                                                             }
                                                                                                                                                                                                                                                                                           } );
                                                   api.World.Collectibles.FindAll( ( CollectibleObject x ) => x is Block && ( x as Block ).HasBehavior<BlockBehaviorCanIgnite>() ).ForEach( ( CollectibleObject x ) =>
@@ -57,17 +57,17 @@ public class BlockFireBrazier : Block, IIgnitable
                                                                                                                                                                List<ItemStack> handBookStacks = x.GetHandBookStacks( capi );
                                                                                                                                                                if ( handBookStacks != null )
                                                                                                                                                                {
-                                                                                                                                                                 list2.AddRange( handBookStacks );
+                                                                                                                                                                 igniterStacks.AddRange( handBookStacks );
                                                                                                                                                                }
                                                                                                                                                              } );
                                                   return new WorldInteraction[ ]
                                                          {
-                                                           new() { ActionLangCode = Code.Domain + ":blockhelp-firebrazier-fuel", HotKeyCode = null, MouseButton = EnumMouseButton.Right, Itemstacks = list.ToArray(), GetMatchingStacks = delegate( WorldInteraction wi, BlockSelection bs, EntitySelection es )
+                                                           new() { ActionLangCode = Code.Domain + ":blockhelp-firebrazier-fuel", HotKeyCode = null, MouseButton = EnumMouseButton.Right, Itemstacks = fuelStacks.ToArray(), GetMatchingStacks = delegate( WorldInteraction wi, BlockSelection bs, EntitySelection es )
                                                                                                                                                                                                                                  {
                                                                                                                                                                                                                                    BEFireBrazier brazier = api.World.BlockAccessor.GetBlockEntity( bs.Position ) as BEFireBrazier;
                                                                                                                                                                                                                                    return ( brazier != null && brazier.fuelBurnTime < brazier.maxFuelBurnTime ) ? wi.Itemstacks : null;
                                                                                                                                                                                                                                  } },
-                                                           new() { ActionLangCode = Code.Domain + ":blockhelp-firebrazier-ignite", HotKeyCode = "sneak", MouseButton = EnumMouseButton.Right, Itemstacks = list2.ToArray(), GetMatchingStacks = delegate( WorldInteraction wi, BlockSelection bs, EntitySelection es )
+                                                           new() { ActionLangCode = Code.Domain + ":blockhelp-firebrazier-ignite", HotKeyCode = "sneak", MouseButton = EnumMouseButton.Right, Itemstacks = igniterStacks.ToArray(), GetMatchingStacks = delegate( WorldInteraction wi, BlockSelection bs, EntitySelection es )
                                                                                                                                                                                                                                   {
                                                                                                                                                                                                                                     BEFireBrazier brazier = api.World.BlockAccessor.GetBlockEntity( bs.Position ) as BEFireBrazier;
                                                                                                                                                                                                                                     return ( brazier != null && brazier.CanIgnite && !brazier.IsBurning ) ? wi.Itemstacks : null;
@@ -87,10 +87,10 @@ public class BlockFireBrazier : Block, IIgnitable
     if ( secondsIgniting > 0.25 && ( int ) ( 30f * secondsIgniting ) % 9 == 1 )
     {
       Random       rand = byEntity.World.Rand;
-      Vec3d        pos2 = new( pos.X + 0.25 + 0.5 * rand.NextDouble(), pos.Y + 0.875, pos.Z + 0.25 + 0.5 * rand.NextDouble() );
+      Vec3d        particlePos = new( pos.X + 0.25 + 0.5 * rand.NextDouble(), pos.Y + 0.875, pos.Z + 0.25 + 0.5 * rand.NextDouble() );
       Block        block   = byEntity.World.GetBlock( new AssetLocation( "fire" ) );
       AdvancedParticleProperties properties = block.ParticleProperties[ block.ParticleProperties.Length - 1 ];
-      properties.basePos     = pos2;
+      properties.basePos     = particlePos;
       properties.Quantity.avg = 1f;
       IPlayer forPlayer = null;
       if ( byEntity is EntityPlayer )

@@ -73,8 +73,8 @@ namespace gates.src.block
             if (Code.ToString() != ModelBlock().Code.ToString())
             {
                 List<SpacerHelper> list = GenerateSpacerList(SpacerGeneratorEnum.VARIANT);
-                BlockPos testblockPosStart = DefineStartPosition(blockPos, list, ModelBlock());
-                this.GetBlock<Drawbridge>(testblockPosStart, world)?.OnBlockRemoved(world, testblockPosStart);
+                BlockPos blockPosStart = DefineStartPosition(blockPos, list, ModelBlock());
+                this.GetBlock<Drawbridge>(blockPosStart, world)?.OnBlockRemoved(world, blockPosStart);
             }
         }
     }

@@ -84,7 +84,7 @@ namespace medievalexpansion.src.block
                 BlockStreetlightLantern blockStreetlightLantern =
                     this.api.World.GetBlock(CodeWithPath("streetlightlantern"))
                     as BlockStreetlightLantern;
-                BlockSelection blockSelection2 = new BlockSelection
+                BlockSelection lanternSelection = new BlockSelection
                 {
                     Position = lanternPos,
                     Face = blockFacing,
@@ -93,7 +93,7 @@ namespace medievalexpansion.src.block
                 blockStreetlightLantern.DoPlaceBlock(
                     this.api.World,
                     toPlayer,
-                    blockSelection2,
+                    lanternSelection,
                     slot.Itemstack
                 );
                 slot.TakeOut(1);
@@ -114,7 +114,7 @@ namespace medievalexpansion.src.block
                 .WalkBlocks(
                     selectedPos,
                     lanternPos,
-                    delegate(Block block, int x, int yz, int z)
+                    delegate(Block block, int x, int y, int z)
                     {
                         if (block.Id != 0)
                         {

@@ -108,12 +108,12 @@ public abstract class AbstractMultiBlockEntity : BlockEntity
 
         if (tmpCheckBlock?.Code == null) return GetClosedState();
         
-        AssetLocation newPos = tmpCheckBlock.CodeWithVariants(new Dictionary<string, string>()
+        AssetLocation newCode = tmpCheckBlock.CodeWithVariants(new Dictionary<string, string>()
         {
             {"state","closed"},
             {"horizontalorientation", BlockFacing.FromCode(tmpCheckBlock.LastCodePart()).Code}
         });
-        return CoreApi.World.BlockAccessor.GetBlock(newPos) ?? GetClosedState();
+        return CoreApi.World.BlockAccessor.GetBlock(newCode) ?? GetClosedState();
     }
 
     protected virtual Block GetOtherOpenBlock(BlockPos pos)
@@ -122,12 +122,12 @@ public abstract class AbstractMultiBlockEntity : BlockEntity
 
         if (tmpCheckBlock?.Code == null) return GetOpenState();
         
-        AssetLocation newPos = tmpCheckBlock.CodeWithVariants(new Dictionary<string, string>()
+        AssetLocation newCode = tmpCheckBlock.CodeWithVariants(new Dictionary<string, string>()
         {
             {"state","opened"},
             {"horizontalorientation", BlockFacing.FromCode(tmpCheckBlock.LastCodePart()).Code}
         });
-        return CoreApi.World.BlockAccessor.GetBlock(newPos) ?? GetOpenState();
+        return CoreApi.World.BlockAccessor.GetBlock(newCode) ?? GetOpenState();
     }
 
     protected virtual AssetLocation GetOpenSound()
@@ -196,13 +196,13 @@ public abstract class AbstractMultiBlockEntity : BlockEntity
 
                 if (SupportedOrientation.Contains(OrientationEnum.VERTICAL))
                 {
-                    int fixX = 0;
+                    int heightOffset = 0;
                     if (SupportedOrientation.Count == 2)
                     {
-                        fixX = 1;
+                        heightOffset = 1;
                     }
 
-                    if (row >= fixX)
+                    if (row >= heightOffset)
                     {
                         spacerPositions.Add(SpacerHelperFactory.CreateSpacerHelper(field, row,SpacerBlockNameVertical() +i,OrientationEnum.VERTICAL));
                     }

@@ -183,9 +183,9 @@ namespace medievalexpansion.src.util
 
         private AbstractMultiBlock EmitNewBlock(Block oldBlock)
         {
-            AssetLocation one  = new AssetLocation(MedievalExpansionMod.MOD_ID, oldBlock.Code.Path);
+            AssetLocation newCode  = new AssetLocation(MedievalExpansionMod.MOD_ID, oldBlock.Code.Path);
 
-            return api.World.BlockAccessor.GetBlock(one) as AbstractMultiBlock;
+            return api.World.BlockAccessor.GetBlock(newCode) as AbstractMultiBlock;
             
            
         }

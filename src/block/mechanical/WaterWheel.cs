@@ -114,26 +114,26 @@ namespace medievalexpansion.src.block.mechanical
                 return false;
             }
 
-            foreach (BlockFacing val in BlockFacing.HORIZONTALS)
+            foreach (BlockFacing facing in BlockFacing.HORIZONTALS)
             {
-                BlockPos pos = blockSel.Position.AddCopy(val);
+                BlockPos pos = blockSel.Position.AddCopy(facing);
                 if (
                     world.BlockAccessor.GetBlock(pos) is IMechanicalPowerBlock mech
-                    && mech.HasMechPowerConnectorAt(world, pos, val.Opposite)
+                    && mech.HasMechPowerConnectorAt(world, pos, facing.Opposite)
                 )
                 {
                     AssetLocation assetLocation = new AssetLocation(
                         MedievalExpansionMod.ASSET_DOMAIN
                             + base.FirstCodePart()
                             + "-"
-                            + val.Opposite.Code
+                            + facing.Opposite.Code
                     );
-                    Block chunkyBlock = world.GetBlock(assetLocation);
+                    Block orientedBlock = world.GetBlock(assetLocation);
 
-                    if (chunkyBlock.DoPlaceBlock(world, byPlayer, blockSel, itemstack))
+                    if (orientedBlock.DoPlaceBlock(world, byPlayer, blockSel, itemstack))
                     {
-                        mech.DidConnectAt(world, pos, val.Opposite);
-                        this.WasPlaced(world, blockSel.Position, val);
+                        mech.DidConnectAt(world, pos, facing.Opposite);
+                        this.WasPlaced(world, blockSel.Position, facing);
                         return true;
                     }
                 }

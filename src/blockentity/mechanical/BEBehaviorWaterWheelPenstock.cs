@@ -91,11 +91,11 @@ namespace medievalexpansion.src.blockentity.mechanical
         {
             BlockPos frontPos = GetBlockEntityPenstock().Pos.AddCopy(GetBlockEntityPenstock().Facing);
 
-            BEWaterWheelPenstock bEWaterWheelPenstock = Api.World.BlockAccessor.GetBlockEntity(frontPos) as BEWaterWheelPenstock;
-            if (bEWaterWheelPenstock != null)
+            BEWaterWheelPenstock frontPenstock = Api.World.BlockAccessor.GetBlockEntity(frontPos) as BEWaterWheelPenstock;
+            if (frontPenstock != null)
             {
-                beforeState = GetBlockEntityPenstock().Watered != bEWaterWheelPenstock.Watered;
-                GetBlockEntityPenstock().Watered = bEWaterWheelPenstock.Watered;
+                beforeState = GetBlockEntityPenstock().Watered != frontPenstock.Watered;
+                GetBlockEntityPenstock().Watered = frontPenstock.Watered;
             }
             else
             {
