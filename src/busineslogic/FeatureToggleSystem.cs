@@ -37,7 +37,7 @@ namespace medievalexpansion.src.busineslogic
                 config = FileManager.Instance(api).LoadGeneralConfig() ?? new GeneralConfigData();
             }
 
-            // 1. Aurochs killer & Spawn block
+            // Aurochs killer & Spawn block
             if (!config.EnableAurochs)
             {
                 sapi.Event.OnTrySpawnEntity += (IBlockAccessor blockAccessor, ref EntityProperties props, Vec3d pos, long herdId) =>
@@ -64,7 +64,7 @@ namespace medievalexpansion.src.busineslogic
                 sapi.Event.ServerRunPhase(EnumServerRunPhase.RunGame, () => TryDisableRecipesAtFinalize(sapi));
             }
 
-            // 2. Individual blocks
+            // Individual blocks
             sapi.Event.DidPlaceBlock += (IServerPlayer byPlayer, int oldBlockId, BlockSelection blockSel, ItemStack withItemStack) =>
             {
                 BlockPos pos = blockSel?.Position;
@@ -98,7 +98,7 @@ namespace medievalexpansion.src.busineslogic
                 }
             };
 
-            // 3. Hide from creative menu
+            // Hide from creative menu
             if (!config.EnableIceMix)
             {
                 var itemIceMix = sapi.World.GetItem(new AssetLocation(MedievalExpansionMod.MOD_ID, "grasicemix"));

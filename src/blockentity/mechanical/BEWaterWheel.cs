@@ -47,7 +47,7 @@ namespace medievalexpansion.src.blockentity.mechanical
             string key = $"medexp-waterwheel-{Pos.X}_{Pos.Y}_{Pos.Z}-step{stepIndex}";
             MeshData baseMesh = ObjectCacheUtil.GetOrCreate(client, key, () =>
             {
-                // Загружаем БАЗОВУЮ Shape, повернутую на snappedYaw
+                // Load the base shape, turned by snappedYaw
                 Shape shape = client.Assets
                     .TryGet(new AssetLocation(MedievalExpansionMod.ASSET_DOMAIN + "shapes/block/wood/waterwheel-base.json"), true)
                     .ToObject<Shape>();
@@ -61,7 +61,7 @@ namespace medievalexpansion.src.blockentity.mechanical
                 return meshData;
             });
 
-            // Добавляем готовую мешдату
+            // Add the finished mesh data
             mesher.AddMeshData(baseMesh, 1);
             return true;
         }
