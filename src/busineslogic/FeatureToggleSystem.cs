@@ -144,7 +144,7 @@ namespace medievalexpansion.src.busineslogic
         {
             try
             {
-                var world = api.World as IServerWorldAccessor;
+                var world = api.World;
                 if (world == null) return;
 
                 var recipes = world.GridRecipes;
